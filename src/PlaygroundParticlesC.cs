@@ -364,7 +364,7 @@ namespace ParticlePlayground {
 					
 					var mCount = 0;
 					
-					var tPos = Vector3.zero, mPos = Vector3.zero, normal = Vector3.up;
+					Vector3 tPos = Vector3.zero, mPos = Vector3.zero, normal = Vector3.up;
 					
 					var color = new Color();
 					
@@ -423,8 +423,8 @@ namespace ParticlePlayground {
 						}
 						
 						// Colour is recomputed only for particles whose colour is not held by a
-						// property. Held particles keep the colour computed for the previous
-						// particle, unless keep-alpha applies.
+						// property. Held particles keep their own colour, with the lifetime alpha
+						// when keep-alpha applies.
 						if (!playgroundParticles.playgroundCache.changedByPropertyColor[i] && !playgroundParticles.playgroundCache.changedByPropertyColorLerp[i]) {
 							
 							switch (playgroundParticles.colorSource) {
@@ -483,9 +483,11 @@ namespace ParticlePlayground {
 									break;
 							}
 						
-						} else if (playgroundParticles.playgroundCache.changedByPropertyColorKeepAlpha[i]) {
+						} else {
 							color = (Color)playgroundParticles.particleCache[i].color;
-							color.a = Mathf.Clamp(playgroundParticles.lifetimeColor.Evaluate(Mathf.Clamp01(playgroundParticles.playgroundCache.life[i] / playgroundParticles.lifetime)).a, 0, color.a);
+							if (playgroundParticles.playgroundCache.changedByPropertyColorKeepAlpha[i]) {
+								color.a = Mathf.Clamp(playgroundParticles.lifetimeColor.Evaluate(Mathf.Clamp01(playgroundParticles.playgroundCache.life[i] / playgroundParticles.lifetime)).a, 0, color.a);
+							}
 						}
 						
 						// Multiplying by mask alpha scales all four channels, darkening RGB as
