@@ -54,7 +54,7 @@ namespace ParticlePlayground {
 		public bool applyVelocityBending;
 		public VELOCITYBENDINGTYPEC velocityBendingType = VELOCITYBENDINGTYPEC.Normalized;
 		public Vector3 velocityBending;
-		public bool calculateDeltaMovement = true;
+		public bool calculateDeltaMovement;
 		public float deltaMovementStrength = 1;
 		public bool applyLocalSpaceMovementCompensation = true;
 		public bool applyMovementCompensationLifetimeStrength;

@@ -15,6 +15,7 @@ public abstract class PlaygroundTest : IDisposable {
 	protected PlaygroundTest() {
 		PlaygroundC.reference = null;
 		PlaygroundC.globalTime = 0;
+		PlaygroundC.skinnedUpdateRate = 1;
 		Time.deltaTime = 0.02f;
 	}
 	
@@ -49,6 +50,12 @@ public abstract class PlaygroundTest : IDisposable {
 			PlaygroundC.reference.Update();
 			Assert.True(SpinWait.SpinUntil(() => PlaygroundC.reference.particleSystems.All(p => p.isDoneThread), 5000), "the pass did not finish");
 		}
+	}
+	
+	protected static Texture2D Image(int width, params Color32[] pixels) {
+		Texture2D image = new Texture2D(width, pixels.Length / width);
+		image.SetPixels32(pixels);
+		return image;
 	}
 	
 	protected static void Near(Vector3 expected, Vector3 actual, float tolerance = 1e-3f) {
