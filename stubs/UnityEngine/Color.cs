@@ -18,8 +18,6 @@ namespace UnityEngine {
 		}
 		
 		public static implicit operator Color(Color32 c) { return new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f); }
-		
-		public override string ToString() { return $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})"; }
 	}
 	
 	public struct Color32 {

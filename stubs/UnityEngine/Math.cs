@@ -3,7 +3,7 @@
 using System;
 
 namespace UnityEngine {
-	public struct Vector3 : IEquatable<Vector3> {
+	public struct Vector3 {
 		public float x, y, z;
 		
 		public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
@@ -25,7 +25,6 @@ namespace UnityEngine {
 		public static Vector3 operator /(Vector3 a, float d) { return new Vector3(a.x / d, a.y / d, a.z / d); }
 		public static bool operator ==(Vector3 a, Vector3 b) { return (a - b).sqrMagnitude < 1e-10f; }
 		public static bool operator !=(Vector3 a, Vector3 b) { return !(a == b); }
-		public bool Equals(Vector3 other) { return this == other; }
 		public override bool Equals(object other) { return other is Vector3 v && this == v; }
 		public override int GetHashCode() { return HashCode.Combine(x, y, z); }
 		public override string ToString() { return $"({x:F2}, {y:F2}, {z:F2})"; }

@@ -148,6 +148,7 @@ public class SourceTests : PlaygroundTest {
 		GameObject projector = NewObject(new Vector3(0, 5, 0));
 		projector.transform.rotation = Quaternion.Euler(new Vector3(90, 0, 0));
 		PlaygroundParticlesC particles = Emitter(SOURCEC.Projection, 2, p => {
+			p.lifetime = 0.2f;
 			p.projection.projectionTexture = Image(2, red, green);
 			p.projection.projectionTransform = projector.transform;
 		});
@@ -156,7 +157,7 @@ public class SourceTests : PlaygroundTest {
 		Near(new Vector3(1, 0.5f, 0), particles.particleCache[1].position);
 		Assert.Equal(green, particles.particleCache[1].color);
 		box.transform.position = new Vector3(0, -3, 0);
-		Run(2);
+		Run(15);
 		Near(new Vector3(1, 0.5f, 0), particles.particleCache[1].position);
 	}
 	

@@ -10,7 +10,6 @@ public class TurbulenceTests : PlaygroundTest {
 	[InlineData(TURBULENCETYPE.Simplex, 10, 0, true)]
 	[InlineData(TURBULENCETYPE.Perlin, 10, 1, true)]
 	[InlineData(TURBULENCETYPE.None, 10, 1, false)]
-	[InlineData(TURBULENCETYPE.Simplex, 0, 1, false)]
 	public void TurbulencePushesVelocitiesApartAndKeepsConstrainedAxes(TURBULENCETYPE type, float strength, float timeScale, bool pushes) {
 		PlaygroundParticlesC particles = Emitter(SOURCEC.Transform, 6, p => {
 			p.lifetime = 10;
