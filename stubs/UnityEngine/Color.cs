@@ -1,6 +1,7 @@
 // A plain stand-in for the Unity engine (not Unity's code): colours, and gradients and curves that
 // are linear between their keys, with only the members that the project and its example call.
 using System;
+using System.Linq;
 
 namespace UnityEngine {
 	public struct Color {
@@ -46,23 +47,19 @@ namespace UnityEngine {
 		public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
 	}
 	
+	// Each channel is a linear curve through its keys.
 	public class Gradient {
-		GradientColorKey[] colorKeys = { new GradientColorKey(Color.white, 0) };
-		GradientAlphaKey[] alphaKeys = { new GradientAlphaKey(1, 0) };
+		AnimationCurve r = new AnimationCurve(new Keyframe(0, 1)), g = new AnimationCurve(new Keyframe(0, 1)), b = new AnimationCurve(new Keyframe(0, 1)), a = new AnimationCurve(new Keyframe(0, 1));
 		
 		public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) {
-			this.colorKeys = colorKeys;
-			this.alphaKeys = alphaKeys;
+			r = new AnimationCurve(colorKeys.Select(k => new Keyframe(k.time, k.color.r)).ToArray());
+			g = new AnimationCurve(colorKeys.Select(k => new Keyframe(k.time, k.color.g)).ToArray());
+			b = new AnimationCurve(colorKeys.Select(k => new Keyframe(k.time, k.color.b)).ToArray());
+			a = new AnimationCurve(alphaKeys.Select(k => new Keyframe(k.time, k.alpha)).ToArray());
 		}
 		
 		public Color Evaluate(float time) {
-			int k = 0;
-			while (k < colorKeys.Length - 1 && colorKeys[k + 1].time < time) k++;
-			Color color = k == colorKeys.Length - 1 ? colorKeys[k].color : Color.Lerp(colorKeys[k].color, colorKeys[k + 1].color, (time - colorKeys[k].time) / (colorKeys[k + 1].time - colorKeys[k].time));
-			k = 0;
-			while (k < alphaKeys.Length - 1 && alphaKeys[k + 1].time < time) k++;
-			color.a = k == alphaKeys.Length - 1 ? alphaKeys[k].alpha : Mathf.Lerp(alphaKeys[k].alpha, alphaKeys[k + 1].alpha, (time - alphaKeys[k].time) / (alphaKeys[k + 1].time - alphaKeys[k].time));
-			return color;
+			return new Color(r.Evaluate(time), g.Evaluate(time), b.Evaluate(time), a.Evaluate(time));
 		}
 	}
 	
