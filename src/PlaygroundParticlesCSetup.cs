@@ -117,7 +117,6 @@ namespace ParticlePlayground {
 			playgroundCache = new PlaygroundCache(particleCount);
 			for (int i = 0; i < particleCount; i++) {
 				playgroundCache.initialSize[i] = RandomRange(internalRandom02, sizeMin, sizeMax);
-				playgroundCache.size[i] = playgroundCache.initialSize[i] * scale;
 				playgroundCache.initialRotation[i] = playgroundCache.rotation[i] = RandomRange(internalRandom02, initialRotationMin, initialRotationMax);
 				playgroundCache.rotationSpeed[i] = RandomRange(internalRandom02, rotationSpeedMin, rotationSpeedMax);
 				playgroundCache.scatterPosition[i] = RandomRange(internalRandom02, sourceScatterMin, sourceScatterMax);

@@ -47,15 +47,17 @@ namespace ParticlePlayground {
 		/// <summary>Poses every vertex and normal in world space from its bone weights.</summary>
 		public override void Update() {
 			Vector3[] positions = new Vector3[meshVertices.Length], posedNormals = new Vector3[meshVertices.Length];
+			void Pose(int v, int bone, float weight) {
+				if (weight == 0) return;
+				positions[v] += boneMatrices[bone].MultiplyPoint3x4(meshVertices[v]) * weight;
+				posedNormals[v] += boneMatrices[bone].MultiplyVector(meshNormals[v]) * weight;
+			}
 			for (int v = 0; v < meshVertices.Length; v++) {
 				BoneWeight w = weights[v];
-				int[] index = { w.boneIndex0, w.boneIndex1, w.boneIndex2, w.boneIndex3 };
-				float[] weight = { w.weight0, w.weight1, w.weight2, w.weight3 };
-				for (int k = 0; k < 4; k++) {
-					if (weight[k] == 0) continue;
-					positions[v] += boneMatrices[index[k]].MultiplyPoint3x4(meshVertices[v]) * weight[k];
-					posedNormals[v] += boneMatrices[index[k]].MultiplyVector(meshNormals[v]) * weight[k];
-				}
+				Pose(v, w.boneIndex0, w.weight0);
+				Pose(v, w.boneIndex1, w.weight1);
+				Pose(v, w.boneIndex2, w.weight2);
+				Pose(v, w.boneIndex3, w.weight3);
 				posedNormals[v] = posedNormals[v].normalized;
 			}
 			vertexPositions = positions;
