@@ -295,9 +295,9 @@ namespace ParticlePlayground {
 				}
 			}
 			
-			// Indexes states[activeState] only when the source is State. That relies on a State
-			// frame with an empty list having already returned above.
-			bool stateReadyForTextureColor = ((playgroundParticles.source == SOURCEC.State) && (playgroundParticles.states[playgroundParticles.activeState].stateTexture != null));
+			// Indexes states[activeState] only when the source is State and the list holds states,
+			// as a frame with emission off does not pass the empty-list return above.
+			bool stateReadyForTextureColor = ((playgroundParticles.source == SOURCEC.State) && playgroundParticles.states.Count > 0 && (playgroundParticles.states[playgroundParticles.activeState].stateTexture != null));
 			
 			// Cached to reduce operations in threaded part
 			for (int i = 0; i < playgroundParticles.manipulators.Count; i++) {
@@ -969,9 +969,9 @@ namespace ParticlePlayground {
 				
 			});
 			
-			// Turbulence is queued as separate tasks after the main pass is queued, so it may run
-			// alongside that pass. Its changes go to velocity only, so they affect movement in the
-			// following pass.
+			// Turbulence is queued as separate tasks after the main pass is queued. Each takes the
+			// emitter's lock, so it runs before or after that pass, never alongside it. Its changes
+			// go to velocity only, so they affect movement in the next pass to run.
 			if (!playgroundParticles.onlySourcePositioning && playgroundParticles.turbulenceStrength > 0 && playgroundParticles.turbulenceType != TURBULENCETYPE.None) {
 				
 				float strengthMultiplier = 1.0f;
@@ -989,6 +989,7 @@ namespace ParticlePlayground {
 					
 					PlaygroundC.RunAsync(() => {
 						
+						lock (playgroundParticles.locker)
 						for (int i = 0; i < playgroundParticles.particleCount; i++) {
 							if (playgroundParticles.playgroundCache.rebirth[i]) {
 								if (playgroundParticles.turbulenceTimeScale > 0) {
@@ -1032,6 +1033,7 @@ namespace ParticlePlayground {
 				
 				if (playgroundParticles.turbulenceType == TURBULENCETYPE.Perlin) {
 					PlaygroundC.RunAsync(() => {
+						lock (playgroundParticles.locker)
 						for (int i = 0; i < playgroundParticles.particleCount; i++) {
 							if (playgroundParticles.playgroundCache.rebirth[i] && playgroundParticles.turbulenceStrength > 0) {
 								

@@ -22,6 +22,10 @@ public class SourceTests : PlaygroundTest {
 			Near(expected[i], particles.particleCache[i].position);
 			Assert.Equal(colours[i], particles.particleCache[i].color);
 		}
+		// With emission off and no states left, the frame still runs.
+		particles.states.Clear();
+		particles.emit = false;
+		Run(1);
 	}
 	
 	[Fact]
