@@ -410,12 +410,12 @@ namespace ParticlePlayground {
 								shouldBeMasked = true;
 							} else {
 								shouldBeMasked = false;
-								playgroundParticles.playgroundCache.maskAlpha[i] -= (1.0f / (float)playgroundParticles.particleMaskTime) * (float)playgroundParticles.localDeltaTime;
+								playgroundParticles.playgroundCache.maskAlpha[i] -= (1.0f / playgroundParticles.particleMaskTime) * playgroundParticles.localDeltaTime;
 							}
 						} else {
 							shouldBeMasked = false;
 							if (playgroundParticles.playgroundCache.maskAlpha[i] < 1.0 && playgroundParticles.particleMaskTime > 0) {
-								playgroundParticles.playgroundCache.maskAlpha[i] += (1.0f / (float)playgroundParticles.particleMaskTime) * (float)playgroundParticles.localDeltaTime;
+								playgroundParticles.playgroundCache.maskAlpha[i] += (1.0f / playgroundParticles.particleMaskTime) * playgroundParticles.localDeltaTime;
 							} else {
 								playgroundParticles.playgroundCache.maskAlpha[i] = 1.0f;
 								playgroundParticles.playgroundCache.isMasked[i] = false;
@@ -432,12 +432,12 @@ namespace ParticlePlayground {
 								case COLORSOURCEC.Source:
 									switch (playgroundParticles.source) {
 										case SOURCEC.Script: // Script color and alpha
-											color = (Color)playgroundParticles.playgroundCache.scriptedColor[i];
+											color = playgroundParticles.playgroundCache.scriptedColor[i];
 											break;
 										
 										case SOURCEC.State:
 											if (stateReadyForTextureColor) {
-												color = (Color)playgroundParticles.states[playgroundParticles.activeState].GetColor(i);
+												color = playgroundParticles.states[playgroundParticles.activeState].GetColor(i);
 											} else {
 												// Lifetime gradients are sampled at life/lifetime
 												// clamped to 0..1. For example, life 1.5 of lifetime
@@ -447,11 +447,11 @@ namespace ParticlePlayground {
 											break;
 											
 										case SOURCEC.Projection:
-											color = (Color)playgroundParticles.projection.GetColor(i);
+											color = playgroundParticles.projection.GetColor(i);
 											break;
 										
 										case SOURCEC.Paint:
-											color = (Color)playgroundParticles.paint.GetColor(i);
+											color = playgroundParticles.paint.GetColor(i);
 											break;
 										
 										default:
@@ -484,7 +484,7 @@ namespace ParticlePlayground {
 							}
 						
 						} else {
-							color = (Color)playgroundParticles.particleCache[i].color;
+							color = playgroundParticles.particleCache[i].color;
 							if (playgroundParticles.playgroundCache.changedByPropertyColorKeepAlpha[i]) {
 								color.a = Mathf.Clamp(playgroundParticles.lifetimeColor.Evaluate(Mathf.Clamp01(playgroundParticles.playgroundCache.life[i] / playgroundParticles.lifetime)).a, 0, color.a);
 							}
@@ -494,9 +494,9 @@ namespace ParticlePlayground {
 						// well as alpha while a particle fades.
 						color *= playgroundParticles.playgroundCache.maskAlpha[i];
 						
-						playgroundParticles.particleCache[i].color = (Color32)color;
+						playgroundParticles.particleCache[i].color = color;
 						
-						playgroundParticles.playgroundCache.color[i] = (Color32)color;
+						playgroundParticles.playgroundCache.color[i] = color;
 						
 						if (playgroundParticles.emit) {
 							
@@ -734,7 +734,7 @@ namespace ParticlePlayground {
 						// is saved as its initial colour.
 						if (playgroundParticles.playgroundCache.life[i] == 0) {
 							playgroundParticles.playgroundCache.position[i] = playgroundParticles.playgroundCache.targetPosition[i];
-							playgroundParticles.playgroundCache.initialColor[i] = (Color32)color;
+							playgroundParticles.playgroundCache.initialColor[i] = color;
 						}
 						
 						if (playgroundParticles.playgroundCache.rebirth[i]) {
