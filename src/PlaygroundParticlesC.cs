@@ -63,7 +63,7 @@ namespace ParticlePlayground {
 			// matrices built later are the identity transform.
 			Vector3 stPos = Vector3.zero, stDir = Vector3.zero;
 			Quaternion stRot = Quaternion.identity;
-			Vector3 stSca = new Vector3(1, 1, 1);
+			Vector3 stSca = Vector3.one;
 			
 			bool localSpace = (playgroundParticles.shurikenParticleSystem.simulationSpace == ParticleSystemSimulationSpace.Local);
 			// Any non-zero overflowOffset switches every source below to its overflow positioning
@@ -356,7 +356,7 @@ namespace ParticlePlayground {
 					// applies only the rotation, used to turn initial velocities along source
 					// normals without translating them.
 					matrix.SetTRS(stPos, stRot, stSca);
-					rotationMatrix.SetTRS(Vector3.zero, stRot, new Vector3(1, 1, 1));
+					rotationMatrix.SetTRS(Vector3.zero, stRot, Vector3.one);
 					
 					int dr = playgroundParticles.skinnedWorldObject.downResolution;
 					
