@@ -511,7 +511,7 @@ namespace ParticlePlayground {
 										playgroundParticles.playgroundCache.previousTargetPosition[i] = playgroundParticles.playgroundCache.targetPosition[i];
 										
 										if (playgroundParticles.applyInitialLocalVelocity) {
-											playgroundParticles.playgroundCache.targetDirection[i] = rotationMatrix.MultiplyPoint3x4(Vector3Scale(playgroundParticles.playgroundCache.initialLocalVelocity[i], playgroundParticles.states[playgroundParticles.activeState].GetNormal(i)));
+											playgroundParticles.playgroundCache.targetDirection[i] = rotationMatrix.MultiplyPoint3x4(Vector3.Scale(playgroundParticles.playgroundCache.initialLocalVelocity[i], playgroundParticles.states[playgroundParticles.activeState].GetNormal(i)));
 										}
 										
 										if (!overflow) {
@@ -590,7 +590,7 @@ namespace ParticlePlayground {
 										playgroundParticles.playgroundCache.previousTargetPosition[i] = playgroundParticles.playgroundCache.targetPosition[i];
 										
 										if (playgroundParticles.applyInitialLocalVelocity) {
-											playgroundParticles.playgroundCache.targetDirection[i] = rotationMatrix.MultiplyPoint3x4(Vector3Scale(playgroundParticles.playgroundCache.initialLocalVelocity[i], playgroundParticles.worldObject.normals[i % playgroundParticles.worldObject.vertexPositions.Length]));
+											playgroundParticles.playgroundCache.targetDirection[i] = rotationMatrix.MultiplyPoint3x4(Vector3.Scale(playgroundParticles.playgroundCache.initialLocalVelocity[i], playgroundParticles.worldObject.normals[i % playgroundParticles.worldObject.vertexPositions.Length]));
 										}
 										
 										if (!overflow) {
@@ -628,7 +628,7 @@ namespace ParticlePlayground {
 										playgroundParticles.playgroundCache.previousTargetPosition[i] = playgroundParticles.playgroundCache.targetPosition[i];
 										
 										if (playgroundParticles.applyInitialLocalVelocity) {
-											playgroundParticles.playgroundCache.targetDirection[i] = rotationMatrix.MultiplyPoint3x4(Vector3Scale(playgroundParticles.playgroundCache.initialLocalVelocity[i], playgroundParticles.skinnedWorldObject.normals[i % playgroundParticles.skinnedWorldObject.normals.Length]));
+											playgroundParticles.playgroundCache.targetDirection[i] = rotationMatrix.MultiplyPoint3x4(Vector3.Scale(playgroundParticles.playgroundCache.initialLocalVelocity[i], playgroundParticles.skinnedWorldObject.normals[i % playgroundParticles.skinnedWorldObject.normals.Length]));
 										}
 										
 										// dr spreads particles across the vertices. For example,
@@ -670,7 +670,7 @@ namespace ParticlePlayground {
 										playgroundParticles.playgroundCache.previousTargetPosition[i] = playgroundParticles.playgroundCache.targetPosition[i];
 										
 										if (playgroundParticles.applyInitialLocalVelocity) {
-											playgroundParticles.playgroundCache.targetDirection[i] = Vector3Scale(playgroundParticles.projection.GetNormal(i), playgroundParticles.playgroundCache.initialLocalVelocity[i]);
+											playgroundParticles.playgroundCache.targetDirection[i] = Vector3.Scale(playgroundParticles.projection.GetNormal(i), playgroundParticles.playgroundCache.initialLocalVelocity[i]);
 										}
 										
 										if (!overflow) {
@@ -686,7 +686,7 @@ namespace ParticlePlayground {
 													break;
 												
 												case OVERFLOWMODEC.SourcePoint:
-													playgroundParticles.playgroundCache.targetPosition[i] = playgroundParticles.projection.GetPosition(i) + GetOverflow2(Vector3Scale(stDir, playgroundParticles.projection.GetNormal(i)), i, playgroundParticles.projection.positionLength) + playgroundParticles.playgroundCache.scatterPosition[i];
+													playgroundParticles.playgroundCache.targetPosition[i] = playgroundParticles.projection.GetPosition(i) + GetOverflow2(Vector3.Scale(stDir, playgroundParticles.projection.GetNormal(i)), i, playgroundParticles.projection.positionLength) + playgroundParticles.playgroundCache.scatterPosition[i];
 													break;
 											}
 										}
@@ -698,7 +698,7 @@ namespace ParticlePlayground {
 										playgroundParticles.playgroundCache.previousTargetPosition[i] = playgroundParticles.playgroundCache.targetPosition[i];
 										
 										if (playgroundParticles.applyInitialLocalVelocity) {
-											playgroundParticles.playgroundCache.targetDirection[i] = (playgroundParticles.paint.GetRotation(i) * Vector3Scale(playgroundParticles.playgroundCache.initialLocalVelocity[i], playgroundParticles.paint.GetNormal(i)));
+											playgroundParticles.playgroundCache.targetDirection[i] = (playgroundParticles.paint.GetRotation(i) * Vector3.Scale(playgroundParticles.playgroundCache.initialLocalVelocity[i], playgroundParticles.paint.GetNormal(i)));
 										}
 										
 										if (!overflow) {

@@ -160,11 +160,7 @@ namespace ParticlePlayground {
 		
 		/// <summary>The overflow offset scaled along a point's direction.</summary>
 		public static Vector3 GetOverflow2(Vector3 overflow, Vector3 direction, int currentVal, int maxVal) {
-			return GetOverflow2(Vector3Scale(overflow, direction), currentVal, maxVal);
-		}
-		
-		public static Vector3 Vector3Scale(Vector3 a, Vector3 b) {
-			return new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
+			return GetOverflow2(Vector3.Scale(overflow, direction), currentVal, maxVal);
 		}
 		
 		/// <summary>The angle in degrees from a to b, negative when it turns clockwise around axis.</summary>
